@@ -13,7 +13,7 @@ public class StatusApi
     /// <summary>
     /// Custom exception with an HTTP status code hint.
     /// </summary>
-    public sealed class ApiException(string message, int statusCode = 400) : Exception(message)
+    public sealed class ApiException(string message, int statusCode = 400) : System.Exception(message)
     {
         public int StatusCode { get; } = statusCode;
     }

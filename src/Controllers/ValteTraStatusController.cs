@@ -52,7 +52,7 @@ namespace ValteTra.StatusAPI.Controllers
                     ProcessedOn = DateTime.UtcNow
                 });
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 return StatusCode(500, new
                 {
@@ -248,7 +248,7 @@ namespace ValteTra.StatusAPI.Controllers
                 repositoryService.InsertJson(manuscriptId, allJsonContents);
                 return Ok(allJsonContents);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 return StatusCode(500, "Something went wrong: " + ex.Message);
             }

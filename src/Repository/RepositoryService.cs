@@ -36,7 +36,7 @@ namespace ValteTra.StatusAPI.Repository
                 }
                 return true; // success
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 return false; // failure
             }

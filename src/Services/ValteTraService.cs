@@ -60,7 +60,7 @@ namespace ValteTra.StatusAPI.Services
                     ProcessedOn = DateTime.UtcNow
                 });
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 return new ObjectResult(new
                 {
@@ -107,7 +107,7 @@ namespace ValteTra.StatusAPI.Services
                     ProcessedOn = DateTime.UtcNow
                 });
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 return new ObjectResult(new
                 {
