@@ -1,23 +1,29 @@
 using System.IO.Compression;
 using System.Text;
 using Microsoft.AspNetCore.Mvc.Testing;
+using SqlServerStandIn;
 
 namespace ValteTra.StatusAPI.Tests;
 
 /// <summary>
-/// Hosts the real Program with its uploads in a temporary folder.
+/// Hosts the real Program with its uploads in a temporary folder and its database in the SQL Server
+/// stand-in, started on a free port.
 /// </summary>
 public sealed class ApiFixture : IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory;
 
     public string BasePath { get; } = Directory.CreateTempSubdirectory("valtetra-").FullName;
+    public Database Database { get; } = new();
     public HttpClient Client { get; }
 
     public ApiFixture()
     {
+        var sqlServer = new TdsServer(Database, 0);
+        sqlServer.Start();
         _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder
-            .UseSetting("FileStorage:BasePath", BasePath));
+            .UseSetting("FileStorage:BasePath", BasePath)
+            .UseSetting("ConnectionStrings:DefaultConnection", $"Server=127.0.0.1,{sqlServer.Port};Encrypt=False"));
         Client = _factory.CreateClient();
     }
 
@@ -28,8 +34,8 @@ public sealed class ApiFixture : IDisposable
         {
             foreach (var (name, content) in entries)
             {
-                using var writer = new StreamWriter(archive.CreateEntry(name).Open(), Encoding.UTF8);
-                writer.Write(content);
+                using var entry = archive.CreateEntry(name).Open();
+                entry.Write(Encoding.UTF8.GetBytes(content));
             }
         }
         return memory.ToArray();
