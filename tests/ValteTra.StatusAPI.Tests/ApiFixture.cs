@@ -27,6 +27,14 @@ public sealed class ApiFixture : IDisposable
         Client = _factory.CreateClient();
     }
 
+    public string Uploads(params string[] parts) => Path.Combine([BasePath, "Uploads", .. parts]);
+
+    public void SaveZip(string source, string fileName, params (string Name, string Content)[] entries)
+    {
+        Directory.CreateDirectory(Uploads(source));
+        File.WriteAllBytes(Uploads(source, fileName), Zip(entries));
+    }
+
     public static byte[] Zip(params (string Name, string Content)[] entries)
     {
         using var memory = new MemoryStream();

@@ -5,18 +5,10 @@ namespace ValteTra.StatusAPI.Tests;
 
 public class FileServiceControllerTests(ApiFixture api) : IClassFixture<ApiFixture>
 {
-    private string SaveOutputZip(string manuscriptId, params (string Name, string Content)[] entries)
-    {
-        var folder = Directory.CreateDirectory(Path.Combine(api.BasePath, "Uploads", "EPDF")).FullName;
-        var path = Path.Combine(folder, $"{manuscriptId}_output.zip");
-        File.WriteAllBytes(path, ApiFixture.Zip(entries));
-        return path;
-    }
-
     [Fact]
     public async Task GetPdf_ReturnsThePdfInsideTheOutputZip()
     {
-        SaveOutputZip("M-100", ("paper.pdf", "%PDF-1.4 body"));
+        api.SaveZip("EPDF", "M-100_output.zip", ("paper.pdf", "%PDF-1.4 body"));
 
         var response = await api.Client.GetAsync("api/FileService/GetPdf?ManuscriptId=M-100");
 
@@ -29,7 +21,7 @@ public class FileServiceControllerTests(ApiFixture api) : IClassFixture<ApiFixtu
     [Fact]
     public async Task GetPdf_RejectsEscapingIdsAndReportsMissingFiles()
     {
-        SaveOutputZip("M-101", ("notes.txt", "no pdf here"));
+        api.SaveZip("EPDF", "M-101_output.zip", ("notes.txt", "no pdf here"));
 
         var escaping = await api.Client.GetAsync("api/FileService/GetPdf?ManuscriptId=..%2F..%2Fsecret");
         var noPdf = await api.Client.GetAsync("api/FileService/GetPdf?ManuscriptId=M-101");

@@ -32,8 +32,6 @@ public class ValteTraStatusControllerTests(ApiFixture api) : IClassFixture<ApiFi
         Assert.Equal("R-100", body.GetProperty("referenceNumber").GetString());
     }
 
-    private string Uploads(params string[] parts) => Path.Combine([api.BasePath, "Uploads", .. parts]);
-
     private Task<(HttpStatusCode Status, JsonElement Body)> PostUccZip(string manuscriptId, string referenceNumber) =>
         PostStatus("UCC", "json", referenceNumber, fileName: $"{manuscriptId}.zip",
             file: ApiFixture.Zip(("a.json", "{\"title\":\"A\"}"), ("b.json", $"{{\"body\":\"{new string('x', 5000)}\"}}"), ("notes.txt", "skipped")));
@@ -44,8 +42,8 @@ public class ValteTraStatusControllerTests(ApiFixture api) : IClassFixture<ApiFi
         var (status, _) = await PostUccZip("M-200", "R-200");
 
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.True(File.Exists(Uploads("UCC", "M-200.zip")));
-        Assert.Equal(["a.json", "b.json"], Directory.GetFiles(Uploads("UCC", "M-200")).Select(Path.GetFileName).Order());
+        Assert.True(File.Exists(api.Uploads("UCC", "M-200.zip")));
+        Assert.Equal(["a.json", "b.json"], Directory.GetFiles(api.Uploads("UCC", "M-200")).Select(Path.GetFileName).Order());
         var manuscript = api.Database.Manuscripts["M-200"];
         Assert.Contains("\"a.json\"", manuscript.JsonPayload);
         Assert.Contains("\"b.json\"", manuscript.JsonPayload);
@@ -77,15 +75,14 @@ public class ValteTraStatusControllerTests(ApiFixture api) : IClassFixture<ApiFi
             file: ApiFixture.Zip(("paper.pdf", "%PDF-1.4")));
 
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.True(File.Exists(Uploads("EPDF", "M-400_output.zip")));
+        Assert.True(File.Exists(api.Uploads("EPDF", "M-400_output.zip")));
         Assert.Equal("OutputRecivedInProcess", api.Database.Manuscripts["M-400"].Status);
     }
 
     [Fact]
     public async Task GetJsonFromZip_ReturnsAndStoresTheJsonFiles()
     {
-        Directory.CreateDirectory(Uploads("UCC"));
-        File.WriteAllBytes(Uploads("UCC", "M-500.zip"), ApiFixture.Zip(("c.json", "{\"n\":1}"), ("d.txt", "skipped")));
+        api.SaveZip("UCC", "M-500.zip", ("c.json", "{\"n\":1}"), ("d.txt", "skipped"));
 
         var response = await api.Client.GetAsync("api/ValteTraStatus/get-json-from-zip?manuscriptId=M-500&source=UCC");
 
