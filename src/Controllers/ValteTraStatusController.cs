@@ -99,7 +99,7 @@ namespace ValteTra.StatusAPI.Controllers
                     if (!Directory.Exists(unzipFolder))
                     {
                         // 1. extract to temp folder
-                        var tempFolder = Path.Combine(uploadsDir, "Extracted");
+                        var tempFolder = Path.Combine(uploadsDir, manuscriptId + "_Extracted");
 
                         if (Directory.Exists(tempFolder))
                             Directory.Delete(tempFolder, true);
@@ -115,7 +115,11 @@ namespace ValteTra.StatusAPI.Controllers
                         var jsonFiles = Directory.GetFiles(tempFolder, "*.json");
 
                         if (!jsonFiles.Any())
+                        {
+                            Directory.Delete(tempFolder, true);
+                            Directory.Delete(unzipFolder);
                             return NotFound("No JSON files found inside the zip");
+                        }
 
                         foreach (var jsonFile in jsonFiles)
                         {
@@ -153,14 +157,14 @@ namespace ValteTra.StatusAPI.Controllers
                     string manuscriptId = formFile.FileName.Replace("_output.zip", "");
                     repositoryService.UpdateStatusManuscript(manuscriptId);
                 }
-                return Ok(output);
+                return output;
             }
 
             return BadRequest(new
             {
                 ReferenceNumber = referenceNumber,
                 Status = "Failure",
-                StatusCode = 500,
+                StatusCode = 400,
                 ProcessedOn = DateTime.UtcNow
             });
         }
@@ -199,7 +203,7 @@ namespace ValteTra.StatusAPI.Controllers
                 if (!Directory.Exists(unzipFolder))
                 {
                     // 1. extract to temp folder
-                    var tempFolder = Path.Combine(uploadsDir, "Extracted");
+                    var tempFolder = Path.Combine(uploadsDir, manuscriptId + "_Extracted");
 
                     if (Directory.Exists(tempFolder))
                         Directory.Delete(tempFolder, true);
@@ -215,7 +219,11 @@ namespace ValteTra.StatusAPI.Controllers
                     var jsonFiles = Directory.GetFiles(tempFolder, "*.json");
 
                     if (!jsonFiles.Any())
+                    {
+                        Directory.Delete(tempFolder, true);
+                        Directory.Delete(unzipFolder);
                         return NotFound("No JSON files found inside the zip");
+                    }
 
                     foreach (var jsonFile in jsonFiles)
                     {

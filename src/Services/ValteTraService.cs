@@ -94,7 +94,17 @@ namespace ValteTra.StatusAPI.Services
                 // Save to DB
                 var token = Guid.NewGuid().ToString();
                 string status = "Uploaded";
-                await _repositoryService.InsertOrUpdateStatusApiDetails(source,link, token, status, referenceNumber);
+                var result = await _repositoryService.InsertOrUpdateStatusApiDetails(source,link, token, status, referenceNumber);
+                if (!result)
+                    return new ObjectResult(new
+                    {
+                        ReferenceNumber = referenceNumber,
+                        Status = "Failure",
+                        Error = "Failed to save file details",
+                        StatusCode = 500,
+                        ProcessedOn = DateTime.UtcNow
+                    })
+                    { StatusCode = 500 };
 
                 return new OkObjectResult(new
                 {

@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Text;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using SqlServerStandIn;
 
 namespace ValteTra.StatusAPI.Tests;
@@ -26,6 +28,10 @@ public sealed class ApiFixture : IDisposable
             .UseSetting("ConnectionStrings:DefaultConnection", $"Server=127.0.0.1,{sqlServer.Port};Encrypt=False"));
         Client = _factory.CreateClient();
     }
+
+    /// <summary>A client of the same host with one service replaced.</summary>
+    public HttpClient ClientWith<TService>(TService service) where TService : class =>
+        _factory.WithWebHostBuilder(builder => builder.ConfigureTestServices(services => services.AddSingleton(service))).CreateClient();
 
     public string Uploads(params string[] parts) => Path.Combine([BasePath, "Uploads", .. parts]);
 

@@ -1,12 +1,14 @@
 using System.Net;
 using System.Text.Json;
+using ValteTra.StatusAPI.Model;
+using ValteTra.StatusAPI.Repository;
 
 namespace ValteTra.StatusAPI.Tests;
 
 public class ValteTraStatusControllerTests(ApiFixture api) : IClassFixture<ApiFixture>
 {
     private async Task<(HttpStatusCode Status, JsonElement Body)> PostStatus(
-        string source, string type, string referenceNumber, string link = null, string fileName = null, byte[] file = null)
+        string source, string type, string referenceNumber, string link = null, string fileName = null, byte[] file = null, HttpClient client = null)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "api/ValteTraStatus/status");
         request.Headers.Add("Source", source);
@@ -18,8 +20,9 @@ public class ValteTraStatusControllerTests(ApiFixture api) : IClassFixture<ApiFi
         if (file != null)
             content.Add(new ByteArrayContent(file), "file", fileName);
         request.Content = content;
-        var response = await api.Client.SendAsync(request);
-        return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement);
+        var response = await (client ?? api.Client).SendAsync(request);
+        var body = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, body.StartsWith('{') ? JsonDocument.Parse(body).RootElement : default);
     }
 
     [Fact]
@@ -49,6 +52,21 @@ public class ValteTraStatusControllerTests(ApiFixture api) : IClassFixture<ApiFi
         Assert.Contains("\"b.json\"", manuscript.JsonPayload);
         Assert.Equal("JsonReceivedInProcess", manuscript.Status);
         Assert.Contains(api.Database.StatusApiDetails, row => row.Source == "UCC" && row.ReferenceNumber == "R-200");
+
+        var (noJsonStatus, _) = await PostStatus("UCC", "json", "R-201", fileName: "M-201.zip", file: ApiFixture.Zip(("notes.txt", "no json")));
+        var (retryStatus, _) = await PostUccZip("M-201", "R-201");
+
+        Assert.Equal(HttpStatusCode.NotFound, noJsonStatus);
+        Assert.Equal(HttpStatusCode.OK, retryStatus);
+        Assert.Contains("\"a.json\"", api.Database.Manuscripts["M-201"].JsonPayload);
+    }
+
+    private sealed class RepositoryThatRecordsNothing : IRepositoryService
+    {
+        public Task<bool> InsertOrUpdateStatusApiDetails(string source, string links, string tokenNumber, string status, string referenceNumber) =>
+            Task.FromResult(false);
+        public DtoResponse InsertJson(string ManuscriptId, Dictionary<string, object> payload) => throw new NotSupportedException();
+        public bool UpdateStatusManuscript(string ManuscriptId) => throw new NotSupportedException();
     }
 
     [Fact]
@@ -77,18 +95,38 @@ public class ValteTraStatusControllerTests(ApiFixture api) : IClassFixture<ApiFi
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.True(File.Exists(api.Uploads("EPDF", "M-400_output.zip")));
         Assert.Equal("OutputRecivedInProcess", api.Database.Manuscripts["M-400"].Status);
+
+        var (unrecordedStatus, unrecordedBody) = await PostStatus("EPDF", "output", "R-402", fileName: "M-400_output.zip",
+            file: ApiFixture.Zip(("paper.pdf", "%PDF-1.4")), client: api.ClientWith<IRepositoryService>(new RepositoryThatRecordsNothing()));
+
+        Assert.Equal(HttpStatusCode.InternalServerError, unrecordedStatus);
+        Assert.Equal("Failure", unrecordedBody.GetProperty("status").GetString());
     }
 
     [Fact]
     public async Task GetJsonFromZip_ReturnsAndStoresTheJsonFiles()
     {
+        api.SaveZip("UCC", "M-500.zip", ("d.txt", "skipped"));
+        var noJson = await api.Client.GetAsync("api/ValteTraStatus/get-json-from-zip?manuscriptId=M-500&source=UCC");
         api.SaveZip("UCC", "M-500.zip", ("c.json", "{\"n\":1}"), ("d.txt", "skipped"));
 
         var response = await api.Client.GetAsync("api/ValteTraStatus/get-json-from-zip?manuscriptId=M-500&source=UCC");
 
+        Assert.Equal(HttpStatusCode.NotFound, noJson.StatusCode);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("{\"c.json\":{\"n\":1}}", await response.Content.ReadAsStringAsync());
         Assert.Equal("{\"c.json\":{\"n\":1}}", api.Database.Manuscripts["M-500"].JsonPayload);
+
+        string[] ids = ["M-510", "M-511", "M-512", "M-513"];
+        foreach (var id in ids)
+            api.SaveZip("UCC", $"{id}.zip", [.. Enumerable.Range(0, 200).Select(n => ($"{id}-{n}.json", "{}"))]);
+        var together = await Task.WhenAll(ids.Select(id => api.Client.GetStringAsync($"api/ValteTraStatus/get-json-from-zip?manuscriptId={id}&source=UCC")));
+        foreach (var (id, json) in ids.Zip(together))
+        {
+            var names = JsonDocument.Parse(json).RootElement.EnumerateObject().Select(file => file.Name).ToList();
+            Assert.Equal(200, names.Count);
+            Assert.All(names, name => Assert.StartsWith(id + "-", name));
+        }
     }
 
     [Fact]
