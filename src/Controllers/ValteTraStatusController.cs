@@ -141,8 +141,8 @@ namespace ValteTra.StatusAPI.Controllers
                     foreach (var file in jsonFilesInFolder)
                     {
                         
-                            var fileBytesJ = await System.IO.File.ReadAllBytesAsync(file);
-                            var json = System.Text.Encoding.UTF8.GetString(fileBytesJ);
+                            var jsonBytes = await System.IO.File.ReadAllBytesAsync(file);
+                            var json = System.Text.Encoding.UTF8.GetString(jsonBytes);
 
                             
                             var jsonObject = JsonSerializer.Deserialize<object>(json);

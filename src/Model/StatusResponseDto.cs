@@ -2,7 +2,7 @@ namespace ValteTra.StatusAPI.Model
 {
     public class StatusResponseDto
     {
-        public string RefnceNumber { get; init; }
+        public string ReferenceNumber { get; init; }
         public string Status { get; init; }
         public string StatusCode { get; init; }
         public DateTimeOffset ReceivedOn { get; init; }

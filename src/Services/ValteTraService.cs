@@ -86,8 +86,8 @@ namespace ValteTra.StatusAPI.Services
                 if (!Directory.Exists(uploadsDir))
                     Directory.CreateDirectory(uploadsDir);
 
-                var uniqueFileName = Path.GetFileName(fileName ?? "");
-                var filePath = Path.Combine(uploadsDir, uniqueFileName);
+                var savedFileName = Path.GetFileName(fileName ?? "");
+                var filePath = Path.Combine(uploadsDir, savedFileName);
 
                 await System.IO.File.WriteAllBytesAsync(filePath, fileBytes);
 
@@ -109,7 +109,7 @@ namespace ValteTra.StatusAPI.Services
                 return new OkObjectResult(new
                 {
                     ReferenceNumber = referenceNumber,
-                    FileName = uniqueFileName,
+                    FileName = savedFileName,
                     FilePath = filePath,
                     Source = source,
                     Status = "Success",
