@@ -134,7 +134,7 @@ namespace ValteTra.StatusAPI.Services
         }
         public Task<IActionResult> HandleFileAsync(string referenceNumber, string source, string link, string fileName, byte[] fileBytes)
         {
-            return HandleFile(referenceNumber,source, fileName, fileBytes, link); // current implementation
+            return HandleFile(referenceNumber,source, fileName, fileBytes, link);
         }
         public DtoResponse InsertJson(string ManuscriptId, Dictionary<string, object> payload)
         {
